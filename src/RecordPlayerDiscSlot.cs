@@ -5,7 +5,6 @@ using GameNetcodeStuff;
 using System;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using Object = UnityEngine.Object;

@@ -1,4 +1,3 @@
-using LethalLib.Extras;
 using UnityEngine;
 
 namespace JoJoScrap;
