@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using JoJoScrap;
 using JoJoScrap.Example;
+using UnityEngine;
+using UnityEngine.InputSystem;
 
 var world = new World(AppContext.BaseDirectory);
 var actor = world.Players[0];
@@ -30,6 +32,17 @@ while ((line = Console.ReadLine()) != null)
         case "player" when n >= 1 && n <= world.Players.Length:
             actor = world.Players[n - 1];
             break;
+        case "e":
+            actor.LookAt(world.RecordPlayer);
+            actor.PressInteract();
+            break;
+        // The keys belong to this machine's player, whoever acts.
+        case "+":
+            Keyboard.current.equalsKey.Press();
+            break;
+        case "-":
+            Keyboard.current.minusKey.Press();
+            break;
         case "save":
             world.Save();
             Console.WriteLine("Saved to " + world.SavePath);
@@ -40,7 +53,7 @@ while ((line = Console.ReadLine()) != null)
             Console.WriteLine("There is no " + words[0] + " " + (words.Length > 1 ? words[1] : "(no number given)") + "; nothing changed.");
             continue;
         default:
-            Console.WriteLine("Commands: grab N, slot N, player N, save.");
+            Console.WriteLine("Commands: grab N, slot N, player N, e, +, -, save.");
             continue;
     }
 
@@ -63,6 +76,9 @@ void Print()
         var slots = player.ItemSlots.Select((item, k) => (k == player.currentItemSlot ? "*" : "") + (k + 1) + ": " + (item != null ? item.itemProperties.itemName : "empty"));
         Console.WriteLine("player " + (player.playerClientId + 1) + (player == actor ? " (acting)" : "") + ": " + string.Join(" | ", slots));
     }
+    var audio = world.RecordPlayer.GetComponent<AudioSource>();
+    Console.WriteLine("record player: " + (audio.isPlaying ? "on, playing \"" + audio.clip?.name + "\"" : "off") + ", volume " +
+        audio.volume.ToString("0.###") + ", player 1 sees \"" + world.RecordPlayer.GetComponent<InteractTrigger>().hoverTip + "\"");
 }
 
 static string Where(VinylDisc disc)
