@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using HarmonyLib;
 using JoJoScrap.Example;
 using LethalLib.Modules;
 using UnityEngine;
@@ -11,7 +12,7 @@ using Xunit;
 
 namespace JoJoScrap.Tests;
 
-public class DiscTests : IDisposable
+public partial class DiscTests : IDisposable
 {
     private readonly string dataDir = Directory.CreateTempSubdirectory().FullName;
 
@@ -32,6 +33,8 @@ public class DiscTests : IDisposable
             Assert.True(item.saveItemVariable);
             Assert.Contains(definition.spawnPrefab, NetworkPrefabs.prefabs);
         }
+        Assert.True(Harmony.HasAnyPatches(Plugin.Guid));
+        Assert.NotNull(world.RecordPlayer.GetComponent<RecordPlayerDiscSlot>());
     }
 
     [Fact]
