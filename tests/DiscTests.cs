@@ -83,9 +83,7 @@ public partial class DiscTests : IDisposable
     {
         var world = new World(dataDir);
         var player = world.Players[0];
-        var disc = world.Discs[0];
-        player.LookAt(disc.gameObject);
-        player.PressInteract();
+        var disc = Grab(world, player);
         Assert.Same(disc, player.ItemSlots[0]);
 
         var stdout = Console.Out;

@@ -21,12 +21,12 @@ public partial class DiscTests
         world.RunFrames(1);
     }
 
-    // Grabs the disc and waits out the grab guard.
-    private static VinylDisc Grab(World world, PlayerControllerB player, int disc = 0)
+    // Grabs the disc and by default waits out the grab guard.
+    private static VinylDisc Grab(World world, PlayerControllerB player, int disc = 0, int frames = 60)
     {
         player.LookAt(world.Discs[disc].gameObject);
         player.PressInteract();
-        world.RunFrames(60);
+        world.RunFrames(frames);
         return world.Discs[disc];
     }
 
@@ -189,10 +189,7 @@ public partial class DiscTests
     {
         var world = new World(dataDir);
         var player = world.Players[0];
-        var disc = world.Discs[0];
-        player.LookAt(disc.gameObject);
-        player.PressInteract();
-        world.RunFrames(10);
+        var disc = Grab(world, player, frames: 10);
 
         PressE(world, player);
         Assert.Same(disc, player.currentlyHeldObjectServer);
