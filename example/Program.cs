@@ -83,7 +83,7 @@ void Print()
 
 static string Where(VinylDisc disc)
 {
-    if (disc.isSlottedOnPlayer)
+    if (disc.isSlottedInRecordPlayer)
     {
         return "in the record player";
     }

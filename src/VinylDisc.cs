@@ -12,7 +12,7 @@ public class VinylDisc : GrabbableObject
     [Tooltip("All tracks belonging to this album/category folder.")]
     public AudioClip[] trackPool;
 
-    [HideInInspector] public bool isSlottedOnPlayer;
+    [HideInInspector] public bool isSlottedInRecordPlayer;
     [HideInInspector] public Transform slottedParent;
 
     /// <summary>
@@ -92,7 +92,7 @@ public class VinylDisc : GrabbableObject
     /// </summary>
     public void SetSlottedState(bool slotted, Transform recordPlayerTransform = null)
     {
-        isSlottedOnPlayer = slotted;
+        isSlottedInRecordPlayer = slotted;
         slottedParent = recordPlayerTransform;
         grabbable = !slotted;
         grabbableToEnemies = !slotted;
@@ -130,7 +130,7 @@ public class VinylDisc : GrabbableObject
     {
         // While slotted, the disc tracks the parent 0.45 units above it and skips base
         // positioning.
-        if (isSlottedOnPlayer && slottedParent != null)
+        if (isSlottedInRecordPlayer && slottedParent != null)
         {
             transform.position = slottedParent.position + (Vector3.up * 0.45f);
             return;

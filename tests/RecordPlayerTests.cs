@@ -62,7 +62,7 @@ public partial class DiscTests
         PressE(world, player);
 
         var audio = world.RecordPlayer.GetComponent<AudioSource>();
-        Assert.True(disc.isSlottedOnPlayer);
+        Assert.True(disc.isSlottedInRecordPlayer);
         Assert.All(player.ItemSlots, Assert.Null);
         Assert.False(player.isHoldingObject);
         Assert.True(audio.isPlaying);
@@ -82,7 +82,7 @@ public partial class DiscTests
         PressE(world, other);
 
         var audio = world.RecordPlayer.GetComponent<AudioSource>();
-        Assert.False(disc.isSlottedOnPlayer);
+        Assert.False(disc.isSlottedInRecordPlayer);
         Assert.Same(disc, other.ItemSlots[0]);
         Assert.Same(disc, other.currentlyHeldObjectServer);
         Assert.True(disc.isHeld && !disc.isPocketed && disc.playerHeldBy == other);
@@ -197,11 +197,11 @@ public partial class DiscTests
 
         world.RunFrames(10);
         PressE(world, player);
-        Assert.True(disc.isSlottedOnPlayer);
+        Assert.True(disc.isSlottedInRecordPlayer);
 
         world.RunFrames(10);
         PressE(world, player);
-        Assert.True(disc.isSlottedOnPlayer);
+        Assert.True(disc.isSlottedInRecordPlayer);
 
         world.RunFrames(10);
         PressE(world, player);
