@@ -217,7 +217,6 @@ namespace JoJoScrap
             // Cleared at the end of every frame so the flag only affects the frame it was set in.
             SuppressNativeGrabThisFrame = false;
 
-            // Preserve manual DiscVolume adjustment
             if (slottedDisc != null && animTrigger != null && animTrigger.thisAudioSource != null)
             {
                 CaptureDefaultVolumeIfNeeded();
@@ -233,8 +232,8 @@ namespace JoJoScrap
             if (player == null || parentNetObj == null) return;
             if (interactionLocked) return;
 
-            // Ignores an interact in the frame right after a grab, the frame after that, or within
-            // 0.3 s of it, so the same key press that picked something up cannot also insert or
+            // Ignores an interact in the frame of a grab, the frame after it, or within 0.3 s of
+            // it, so the same key press that picked something up cannot also insert or
             // eject.
             if (Time.frameCount <= LastGrabFrame + 1 || (Time.unscaledTime - LastGrabTime) < 0.3f) return;
             if ((Time.unscaledTime - lastInteractTime) < 0.25f) return;
@@ -284,7 +283,7 @@ namespace JoJoScrap
             }
 
             slottedDisc.playerHeldBy = null;
-            // The disc is detached from any holder before being parented to the player object.
+            // The disc is detached from any holder before it follows the record player.
             slottedDisc.SetSlottedState(true, transform);
 
             if (animTrigger != null)
@@ -356,8 +355,8 @@ namespace JoJoScrap
                 ScrubDiscFromPlayerSlots(requestingPlayer, disc);
             }
 
-            // With no known requester or no empty slot, the disc is dropped in front of the player
-            // instead.
+            // With no known requester or no empty slot, the disc is dropped in front of the record
+            // player instead.
             int targetSlot = requestingPlayer != null ? GetPreferredEmptySlot(requestingPlayer) : -1;
             if (requestingPlayer != null && targetSlot >= 0)
             {
@@ -372,7 +371,7 @@ namespace JoJoScrap
             disc.transform.rotation = Quaternion.identity;
             // Fall positions are stored in the ship's local space when the ship transform exists,
             // and in world space otherwise. The drop point is 0.45 forward and 0.55 up from the
-            // player object.
+            // record player.
             Vector3 localFloor = shipRoot != null ? shipRoot.InverseTransformPoint(eject) : eject;
             disc.startFallingPosition = localFloor;
             disc.targetFloorPosition = localFloor;
