@@ -1,13 +1,8 @@
-using HarmonyLib;
-using BepInEx;
-using BepInEx.Logging;
 using GameNetcodeStuff;
 using System;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using Unity.Netcode;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace JoJoScrap
 {
@@ -44,7 +39,7 @@ namespace JoJoScrap
         private static float customDiscVolumeMultiplier = -1f;
 
         private static readonly MethodInfo SwitchToItemSlotMethod =
-            typeof(GameNetcodeStuff.PlayerControllerB).GetMethod("SwitchToItemSlot", BindingFlags.NonPublic | BindingFlags.Instance);
+            typeof(PlayerControllerB).GetMethod("SwitchToItemSlot", BindingFlags.NonPublic | BindingFlags.Instance);
 
         private static bool inputReflectionInitialized;
         private static PropertyInfo keyboardCurrentProp;

@@ -1,7 +1,3 @@
-using BepInEx.Logging;
-using GameNetcodeStuff;
-using HarmonyLib;
-using LethalLib.Modules;
 using Unity.Netcode;
 using UnityEngine;
 
